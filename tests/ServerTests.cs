@@ -243,6 +243,9 @@ namespace ObdeNix.ALPR.WebServer.Tests
 
                 await _server.Client.GetAsync("/stream-log/stop?id=" + opened.Id);
                 Assert.Equal(opened.Id, _server.LastData(WRAPPER_MESSAGE_ENUM.STREAM_LOG_STOP));
+                Assert.True(opened.Push("later line"));
+                Assert.Equal("", reader.ReadLine());
+                Assert.EndsWith(" later line", reader.ReadLine());
                 opened.Close();
             }
 

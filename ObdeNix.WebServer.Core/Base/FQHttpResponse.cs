@@ -9,19 +9,19 @@ namespace ObdeNix.WebServer.Core.Base
 {
     public class FQHttpResponse
     {
+        private readonly HttpStatusCode _statusCode;
+        private readonly string _contentType;
+        private readonly byte[] _body;
         private readonly NameValueCollection _headers = new NameValueCollection();
+        private string _filePath;
 
         public FQHttpResponse(HttpStatusCode statusCode, string contentType, byte[] body)
         {
-            StatusCode = statusCode;
-            ContentType = contentType;
-            Body = body;
+            _statusCode = statusCode;
+            _contentType = contentType;
+            _body = body;
         }
 
-        private HttpStatusCode StatusCode { get; set; }
-        private string ContentType { get; set; }
-        private byte[] Body { get; set; }
-        private string FilePath { get; set; }
         internal bool IsHandled { get; private set; }
 
         public static FQHttpResponse Ok(string text)
@@ -71,27 +71,27 @@ namespace ObdeNix.WebServer.Core.Base
 
         public static FQHttpResponse VideoMP4(string fileName, DateTime lastModified)
         {
-            var reval = new FQHttpResponse(HttpStatusCode.OK, "video/mp4", null) { FilePath = fileName };
+            var reval = new FQHttpResponse(HttpStatusCode.OK, "video/mp4", null) { _filePath = fileName };
             reval._headers["Last-Modified"] = lastModified.ToUniversalTime().ToString("R");
             return reval;
         }
 
         public static FQHttpResponse Download(string fileName)
         {
-            var reval = new FQHttpResponse(HttpStatusCode.OK, "application/octet-stream", null) { FilePath = fileName };
+            var reval = new FQHttpResponse(HttpStatusCode.OK, "application/octet-stream", null) { _filePath = fileName };
             reval._headers["Content-Disposition"] = "attachment; filename=\"" + Path.GetFileName(fileName) + "\"";
             return reval;
         }
 
         internal void WriteTo(HttpListenerResponse response)
         {
-            response.StatusCode = (int)StatusCode;
-            response.ContentType = ContentType;
+            response.StatusCode = (int)_statusCode;
+            response.ContentType = _contentType;
             response.Headers.Add(_headers);
 
-            if (FilePath != null)
+            if (_filePath != null)
             {
-                using (var file = File.OpenRead(FilePath))
+                using (var file = File.OpenRead(_filePath))
                 {
                     response.ContentLength64 = file.Length;
                     file.CopyTo(response.OutputStream);
@@ -99,8 +99,8 @@ namespace ObdeNix.WebServer.Core.Base
             }
             else
             {
-                response.ContentLength64 = Body.Length;
-                response.OutputStream.Write(Body, 0, Body.Length);
+                response.ContentLength64 = _body.Length;
+                response.OutputStream.Write(_body, 0, _body.Length);
             }
         }
 
