@@ -71,7 +71,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         var source = null;
         var clientId = null;
         var log = document.getElementById('log');
-        var status = document.getElementById('status');
+        var statusLabel = document.getElementById('status');
 
         function append(message) {
             log.textContent += message + '\n';
@@ -80,11 +80,11 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         function start() {
             if (source) return;
             source = new EventSource('/stream-log/start');
-            status.textContent = 'connecting';
-            source.onopen = function () { status.textContent = 'connected'; };
+            statusLabel.textContent = 'connecting';
+            source.onopen = function () { statusLabel.textContent = 'connected'; };
             source.addEventListener('connected', function (e) { clientId = e.data; });
             source.onmessage = function (e) { append(e.data); };
-            source.onerror = function () { status.textContent = 'disconnected'; };
+            source.onerror = function () { statusLabel.textContent = 'disconnected'; };
         }
 
         function notifyStop() {
@@ -105,7 +105,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             notifyStop();
             source.close();
             source = null;
-            status.textContent = 'stopped';
+            statusLabel.textContent = 'stopped';
         }
 
         function clearLog() {
