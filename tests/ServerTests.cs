@@ -123,6 +123,7 @@ namespace ObdeNix.ALPR.WebServer.Tests
             var process = (await PostJson("/api/export-video-process?exportId=t1"))["data"];
             Assert.False((bool)process["IsExporting"]);
             Assert.Equal(new[] { 30, 0 }, process["ExportVideoProcessLogs"].Select(x => (int)x["Minute"]));
+            Assert.Equal(new[] { false, false }, process["ExportVideoProcessLogs"].Select(x => (bool)x["IsError"]));
             Assert.Empty((await PostJson("/api/export-video-process?exportId=t1"))["data"]["ExportVideoProcessLogs"]);
 
             _server.Answer = (message, data) => new APIResponse(data);
@@ -170,18 +171,24 @@ namespace ObdeNix.ALPR.WebServer.Tests
             Assert.Contains("<td>D2</td>", page);
             Assert.DoesNotContain("D3", page);
             Assert.Equal(page, await _server.Client.GetStringAsync("/dashboard"));
+
+            PutVisits(Enumerable.Range(0, 101).Select(i => "('P" + i + "', '" + today + " 00:00:01', NULL)").ToArray());
+            page = await _server.Client.GetStringAsync("/dashboard");
+            Assert.Equal(new[] { "101", "0", "101" }, Regex.Matches(page, "<div class=\"value\">(\\d+)</div>").Cast<Match>().Select(x => x.Groups[1].Value));
+            Assert.Equal(100, Regex.Matches(page, "<td>P\\d+</td>").Count);
         }
 
         [Fact]
         public async Task ImagesComeFromTheBaseDirectoryOrTheFtpServer()
         {
-            var local = WriteFile("images/test/car.jpg", new byte[] { 1, 2, 3 });
+            var local = WriteFile("images/test/my car.jpg", new byte[] { 1, 2, 3 });
             WriteFile("secret.jpg", new byte[] { 9 });
 
-            var response = await _server.Client.GetAsync("/img/x_images/test/car.jpg");
+            var response = await _server.Client.GetAsync("/img/x_images/test/my%20car.jpg");
             Assert.Equal("image/jpeg", response.Content.Headers.ContentType.MediaType);
             Assert.Equal(File.ReadAllBytes(local), await response.Content.ReadAsByteArrayAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await _server.Client.GetAsync("/img/x_images/test/none.jpg")).StatusCode);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(BaseDirectory, "WebServer.Images", "no-img.jpg")), await _server.Client.GetByteArrayAsync("/img/x_images/test/none.jpg?default=1"));
             Assert.StartsWith("HTTP/1.1 404", RawGet("/img/x_images/../secret.jpg"));
 
             var ftpRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -204,14 +211,14 @@ namespace ObdeNix.ALPR.WebServer.Tests
         [Fact]
         public async Task VideosPlayOrDownloadFromTheBaseDirectory()
         {
-            WriteFile("records/test/v.mp4", Encoding.ASCII.GetBytes("mp4"));
+            WriteFile("records/test/v 1.mp4", Encoding.ASCII.GetBytes("mp4"));
 
-            var played = await _server.Client.GetAsync("/video/x_records/test/v.mp4");
+            var played = await _server.Client.GetAsync("/video/x_records/test/v%201.mp4");
             Assert.Equal("video/mp4", played.Content.Headers.ContentType.MediaType);
             Assert.Equal("mp4", await played.Content.ReadAsStringAsync());
-            var downloaded = await _server.Client.GetAsync("/download-video/x_records/test/v.mp4");
+            var downloaded = await _server.Client.GetAsync("/download-video/x_records/test/v%201.mp4");
             Assert.Equal("attachment", downloaded.Content.Headers.ContentDisposition.DispositionType);
-            Assert.Equal("v.mp4", downloaded.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            Assert.Equal("v 1.mp4", downloaded.Content.Headers.ContentDisposition.FileName.Trim('"'));
             Assert.Equal("mp4", await downloaded.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.BadRequest, (await _server.Client.GetAsync("/video/x_records/test/none.mp4")).StatusCode);
         }

@@ -136,6 +136,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
                 _exportVideoProcesses[exportId].ExportVideoProcessLogs.Add(new ExportVideoProcessLog()
                 {
+                    IsError = !string.IsNullOrEmpty(errMsg),
                     ErrMsg = errMsg,
                     Hour = hour,
                     Minute = minute,

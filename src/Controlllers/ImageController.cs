@@ -17,7 +17,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
                 string value = context.Request.QueryString["default"].ToString();
                 isDefault = value == "1" || value.ToLower() == "true";
             }
-            string relativePath = context.Request.Url.AbsolutePath.Substring("/img/".Length);
+            string relativePath = context.Request.Url.LocalPath.Substring("/img/".Length);
             if (!IsRelativeToBase(relativePath))
             {
                 return FQHttpResponse.NotFound();

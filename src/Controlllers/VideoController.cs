@@ -13,7 +13,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
         public FQHttpResponse Render(HttpListenerContext context)
         {
-            string relativePath = context.Request.Url.AbsolutePath.Substring("/video/".Length);
+            string relativePath = context.Request.Url.LocalPath.Substring("/video/".Length);
             if (!IsRelativeToBase(relativePath))
             {
                 return FQHttpResponse.BadRequest("video file name not found");
@@ -30,7 +30,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
         public FQHttpResponse Download(HttpListenerContext context)
         {
-            string relativePath = context.Request.Url.AbsolutePath.Substring("/download-video/".Length);
+            string relativePath = context.Request.Url.LocalPath.Substring("/download-video/".Length);
             if (!IsRelativeToBase(relativePath))
             {
                 return FQHttpResponse.BadRequest("video file name not found");

@@ -36,7 +36,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
                     ToTime = today.AddDays(1).AddSeconds(-1)
                 },
                 0,
-                DashboardHistoryLimit);
+                int.MaxValue);
 
             var rows = history?.Items ?? new List<VisitCustomerModel>();
             var entering = rows.Count(x => x.HasIn && x.InTime.Date == today);
@@ -51,7 +51,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             html.Append("</div>");
             html.Append("<h2>Entry/Exit history</h2>");
             html.Append("<table><thead><tr><th>License plate</th><th>Entry time</th><th>Entry camera</th><th>Exit time</th><th>Exit camera</th><th>Customer</th></tr></thead><tbody>");
-            foreach (var x in rows)
+            foreach (var x in rows.Take(DashboardHistoryLimit))
             {
                 html.Append("<tr>");
                 html.Append("<td>" + H(x.NotFoundPlate ? "---" : x.LicensePlate) + "</td>");

@@ -13,7 +13,7 @@ namespace ObdeNix.ALPR.WebServer.Helpers
         public const string RecordDataDirName = "records";
         public const string BookmarkDataDirName = "bookmarks";
         public static string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-        private static string _noImgFileName = BaseDirectory + "WebServer.Images/no-img.jpg";
+        private static string _noImgFileName = Path.Combine(BaseDirectory, "WebServer.Images", "no-img.jpg");
 
         public static Image LoadLocalImageFromRelativePath(string relativePath, out string fileName)
         {
@@ -113,6 +113,12 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             ////////////Get storage partition name character (at begin of relative path)
             var storageParitionNameChar = relativePath.Substring(0, 1);
             var remainPath = relativePath.Substring(2);
+
+            ////////////A rooted path would take the place of the folder in Path.Combine
+            if (Path.IsPathRooted(remainPath.TrimStart('_')))
+            {
+                return null;
+            }
 
             if (remainPath.StartsWith("_"))
             {
