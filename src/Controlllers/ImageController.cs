@@ -14,7 +14,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             bool isDefault = false;
             if (context.Request.QueryString["default"] != null)
             {
-                string value = context.Request.QueryString["default"].ToString();
+                string value = context.Request.QueryString["default"];
                 isDefault = value == "1" || value.ToLower() == "true";
             }
             string relativePath = context.Request.Url.LocalPath.Substring("/img/".Length);
@@ -22,11 +22,11 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             {
                 return FQHttpResponse.NotFound();
             }
-            var data = WebServerHelper.LoadLocalImageByteArrayFromRelativePath(relativePath, out System.DateTime sendTime, isDefault);
+            var data = WebServerHelper.LoadLocalImageByteArrayFromRelativePath(relativePath, out DateTime lastModifiedTime, isDefault);
             if (data == null) {
                 return FQHttpResponse.NotFound();
             }
-            return FQHttpResponse.ImageJPG(data,sendTime);
+            return FQHttpResponse.ImageJPG(data,lastModifiedTime);
         }
 
         private static bool IsRelativeToBase(string relativePath)

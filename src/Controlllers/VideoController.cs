@@ -24,8 +24,8 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
                 return FQHttpResponse.BadRequest("video file name not found");
             }
 
-            DateTime sendTime = File.GetLastWriteTimeUtc(fileName);
-            return FQHttpResponse.VideoMP4(fileName, sendTime);
+            DateTime lastModifiedTime = File.GetLastWriteTimeUtc(fileName);
+            return FQHttpResponse.VideoMP4(fileName, lastModifiedTime);
         }
 
         public FQHttpResponse Download(HttpListenerContext context)

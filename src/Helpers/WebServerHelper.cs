@@ -49,11 +49,11 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             return new Bitmap(200, 200);
         }
 
-        public static byte[] LoadLocalImageByteArrayFromRelativePath(string relativePath, out DateTime lastModifierTime, bool returnDefault = false)
+        public static byte[] LoadLocalImageByteArrayFromRelativePath(string relativePath, out DateTime lastModifiedTime, bool returnDefault = false)
         {
             if (relativePath.StartsWith("ftp_"))
             {
-                lastModifierTime = DateTime.Now;
+                lastModifiedTime = DateTime.Now;
                 var imgBytes = FTPController.Instance.DownloadFileFTP(relativePath.Substring(4));
 
                 if (imgBytes == null)
@@ -74,12 +74,12 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             }
             else
             {
-                lastModifierTime = DateTime.Now;
+                lastModifiedTime = DateTime.Now;
                 var absoluteFilePath = GetAbsoluteFilePath(relativePath);
 
                 if (absoluteFilePath != null && File.Exists(absoluteFilePath))
                 {
-                    lastModifierTime = File.GetLastWriteTimeUtc(absoluteFilePath);
+                    lastModifiedTime = File.GetLastWriteTimeUtc(absoluteFilePath);
                     return File.ReadAllBytes(absoluteFilePath);
                 }
                 else if (returnDefault && File.Exists(_noImgFileName))
