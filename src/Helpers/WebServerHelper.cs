@@ -111,7 +111,7 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             }
 
             ////////////Get storage partition name character (at begin of relative path)
-            var storageParitionNameChar = relativePath.Substring(0, 1);
+            var storagePartitionNameChar = relativePath.Substring(0, 1);
             var remainPath = relativePath.Substring(2);
 
             ////////////A rooted path would take the place of the folder in Path.Combine
@@ -123,7 +123,7 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             if (remainPath.StartsWith("_"))
             {
                 ////////////Find storage partition from character
-                return Path.Combine(storageParitionNameChar.ToUpper() + ":" + Path.DirectorySeparatorChar, RootDataDirName, remainPath.Substring(1));
+                return Path.Combine(storagePartitionNameChar.ToUpper() + ":" + Path.DirectorySeparatorChar, RootDataDirName, remainPath.Substring(1));
             }
             else
             {
@@ -141,7 +141,7 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             string reval;
 
             ////////////Get storage partition name character
-            var storageParitionNameChar = fullPath.Substring(0, 1).ToLower();
+            var storagePartitionNameChar = fullPath.Substring(0, 1).ToLower();
 
             int idx = fullPath.LastIndexOf("/" + ImageDataDirName + "/");
 
@@ -172,12 +172,12 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             if (fullPath.StartsWith(BaseDirectory))
             {
                 ////////////Normal path
-                reval = storageParitionNameChar + "_" + reval;
+                reval = storagePartitionNameChar + "_" + reval;
             }
             else
             {
                 ////////////Find storage partition
-                reval = storageParitionNameChar + "__" + reval;
+                reval = storagePartitionNameChar + "__" + reval;
             }
 
             return reval;
@@ -203,7 +203,7 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             string reval;
 
             ////////////Get storage partition name character
-            var storageParitionNameChar = fullPath.Substring(0, 1).ToLower();
+            var storagePartitionNameChar = fullPath.Substring(0, 1).ToLower();
 
             int idx = fullPath.LastIndexOf("/" + RecordDataDirName + "/");
 
@@ -233,12 +233,12 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             if (fullPath.StartsWith(BaseDirectory))
             {
                 ////////////Normal path
-                reval = storageParitionNameChar + "_" + reval;
+                reval = storagePartitionNameChar + "_" + reval;
             }
             else
             {
                 ////////////Find storage partition
-                reval = storageParitionNameChar + "__" + reval;
+                reval = storagePartitionNameChar + "__" + reval;
             }
 
             return reval;
