@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using ObdeNix.WebServer.Core.Base;
 using ObdeNix.WebServer.Core.Controlllers;
+using ObdeNix.ALPR.WebServer.Base;
 using ObdeNix.ALPR.WebServer.Controlllers;
 
 namespace ObdeNix.ALPR.WebServer
@@ -87,13 +88,13 @@ namespace ObdeNix.ALPR.WebServer
 
             if (path.StartsWith("/master/resurrected"))
             {
-                MyHttpServer.Instance.WrapperFunc(ObdeNix.ALPR.WebServer.Base.WRAPPER_MESSAGE_ENUM.MASTER_RESURRECTED, null);
+                MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.MASTER_RESURRECTED, null);
                 return FQHttpResponse.Ok("Ok");
             }
 
             if (path.StartsWith("/master/setting"))
             {
-                return FQHttpResponse.Json(MyHttpServer.Instance.WrapperFunc(ObdeNix.ALPR.WebServer.Base.WRAPPER_MESSAGE_ENUM.MASTER_SYNC_SETTING, null));
+                return FQHttpResponse.Json(MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.MASTER_SYNC_SETTING, null));
             }
 
             if (path == "/dashboard")

@@ -1,4 +1,5 @@
 using System.Net;
+using ObdeNix.Common.Base;
 using ObdeNix.WebServer.Core.Base;
 using ObdeNix.WebServer.Core.Controlllers;
 using ObdeNix.ALPR.WebServer.Base;
@@ -43,15 +44,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         {
             var data = GetRequestData(context);
 
-            ObdeNix.Common.Base.APIResponse reval = null;
+            APIResponse reval = null;
 
             if (MyHttpServer.Instance.WrapperFunc != null)
             {
-                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_BOOKMARKS, ObdeNix.Common.Base.JsonConvert2.SerializeObject(data));
+                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_BOOKMARKS, JsonConvert2.SerializeObject(data));
             }
             else
             {
-                reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                reval = new APIResponse(false, "WrapperFunc is null");
             }
 
             return FQHttpResponse.Json(reval);
@@ -61,15 +62,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         {
             var data = GetRequestData(context);
 
-            ObdeNix.Common.Base.APIResponse reval = null;
+            APIResponse reval = null;
 
             if (MyHttpServer.Instance.WrapperFunc != null)
             {
-                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.SAVE_BOOKMARK, ObdeNix.Common.Base.JsonConvert2.SerializeObject(data));
+                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.SAVE_BOOKMARK, JsonConvert2.SerializeObject(data));
             }
             else
             {
-                reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                reval = new APIResponse(false, "WrapperFunc is null");
             }
 
             return FQHttpResponse.Json(reval);
@@ -79,15 +80,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         {
             var data = GetRequestData(context);
 
-            ObdeNix.Common.Base.APIResponse reval = null;
+            APIResponse reval = null;
 
             if (MyHttpServer.Instance.WrapperFunc != null)
             {
-                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.DELETE_BOOKMARK, ObdeNix.Common.Base.JsonConvert2.SerializeObject(data));
+                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.DELETE_BOOKMARK, JsonConvert2.SerializeObject(data));
             }
             else
             {
-                reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                reval = new APIResponse(false, "WrapperFunc is null");
             }
 
             return FQHttpResponse.Json(reval);

@@ -47,15 +47,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         {
             var data = GetRequestData(context);
 
-            ObdeNix.Common.Base.APIResponse reval = null;
+            APIResponse reval = null;
 
             if (MyHttpServer.Instance.WrapperFunc != null)
             {
-                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_CAMERAS, ObdeNix.Common.Base.JsonConvert2.SerializeObject(data));
+                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_CAMERAS, JsonConvert2.SerializeObject(data));
             }
             else
             {
-                reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                reval = new APIResponse(false, "WrapperFunc is null");
             }
 
             return FQHttpResponse.Json(reval);
@@ -82,15 +82,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
                 var data = GetRequestData(context);
 
-                ObdeNix.Common.Base.APIResponse reval = null;
+                APIResponse reval = null;
 
                 if (MyHttpServer.Instance.WrapperFunc != null)
                 {
-                    reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_RECORD_DATAS, ObdeNix.Common.Base.JsonConvert2.SerializeObject(data));
+                    reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_RECORD_DATAS, JsonConvert2.SerializeObject(data));
                 }
                 else
                 {
-                    reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                    reval = new APIResponse(false, "WrapperFunc is null");
                 }
 
                 return FQHttpResponse.Json(reval);
@@ -112,15 +112,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
                 var data = GetRequestData(context);
 
-                ObdeNix.Common.Base.APIResponse reval = null;
+                APIResponse reval = null;
 
                 if (MyHttpServer.Instance.WrapperFunc != null)
                 {
-                    reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_DAY_RECORD_DATAS, ObdeNix.Common.Base.JsonConvert2.SerializeObject(data));
+                    reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.GET_DAY_RECORD_DATAS, JsonConvert2.SerializeObject(data));
                 }
                 else
                 {
-                    reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                    reval = new APIResponse(false, "WrapperFunc is null");
                 }
 
                 return FQHttpResponse.Json(reval);

@@ -45,15 +45,15 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
             StartExportVideoProcess(postData);
 
-            ObdeNix.Common.Base.APIResponse reval = null;
+            APIResponse reval = null;
 
             if (MyHttpServer.Instance.WrapperFunc != null)
             {
-                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.START_EXPORT_PB_VIDEO, ObdeNix.Common.Base.JsonConvert2.SerializeObject(postData));
+                reval = MyHttpServer.Instance.WrapperFunc(WRAPPER_MESSAGE_ENUM.START_EXPORT_PB_VIDEO, JsonConvert2.SerializeObject(postData));
             }
             else
             {
-                reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                reval = new APIResponse(false, "WrapperFunc is null");
             }
 
             return FQHttpResponse.Json(reval);
@@ -74,7 +74,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
 
             var exportId = postData["exportId"];
 
-            ObdeNix.Common.Base.APIResponse reval = null;
+            APIResponse reval = null;
 
             if (MyHttpServer.Instance.WrapperFunc != null)
             {
@@ -82,7 +82,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             }
             else
             {
-                reval = new ObdeNix.Common.Base.APIResponse(false, "WrapperFunc is null");
+                reval = new APIResponse(false, "WrapperFunc is null");
             }
 
             lock (_lockCS)
@@ -122,7 +122,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
                 }
             }
 
-            return FQHttpResponse.Json(new ObdeNix.Common.Base.APIResponse(process));
+            return FQHttpResponse.Json(new APIResponse(process));
         }
 
         public void SetExportVideoProcess(string errMsg, string exportId, int hour, int minute)
